@@ -13,6 +13,7 @@
 #include <sys/socket.h>
 #include <termios.h>
 #include <unistd.h>
+#include <stb/stb_image.h>
 
 typedef int BOOL;
 typedef unsigned short wchar16; /* a UTF-16 code unit: .NET passes CharSet.Unicode strings so */
@@ -84,6 +85,63 @@ static int open_path(const wchar16 *name)
     int fd = open(path, O_RDWR | O_CREAT | O_NOCTTY, 0666);
     free(path);
     return fd;
+}
+
+/* Sends the UTF-8 string u after a head whose sending returned ok, then frees u. */
+static BOOL send_freeing(char *u, BOOL ok)
+{
+    ok = ok && send_bytes(u, strlen(u));
+    free(u);
+    return ok;
+}
+
+/* What standard and page mode share: text, barcode, QR code and raster. */
+static BOOL text(const wchar16 *s, int nWidthScale, int nHeightScale, int nFontType, int nFontStyle)
+{
+    return send_freeing(utf8(s), SEND(0x1B, 0x21, nFontStyle, 0x1B, 0x4D, nFontType, 0x1D, 0x21, nWidthScale << 4 | nHeightScale));
+}
+
+static BOOL barcode(const wchar16 *s, int nUnitWidth, int nHeight, int nHriFontType, int nHriFontPosition, int nType)
+{
+    char *u = utf8(s);
+    size_t n = strlen(u);
+    return send_freeing(u, SEND(0x1D, 0x77, nUnitWidth, 0x1D, 0x68, nHeight, 0x1D, 0x66, nHriFontType,
+                                0x1D, 0x48, nHriFontPosition, 0x1D, 0x6B, nType, n));
+}
+
+static BOOL qr(const wchar16 *s, int nUnitWidth, int nVersion, int nEcLevel)
+{
+    char *u = utf8(s);
+    size_t n = strlen(u);
+    return send_freeing(u, SEND(0x1B, 0x5A, nVersion, nEcLevel, nUnitWidth, n, n >> 8));
+}
+
+/* A w x h raster of the sw x sh grey image, scaled nearest-neighbour; grey below 128 prints black. */
+static BOOL raster(const unsigned char *grey, int sw, int sh, int w, int h)
+{
+    int x = (w + 7) / 8;
+    unsigned char *rows = calloc((size_t) x * h, 1);
+    for (int r = 0; r < h; r++)
+        for (int c = 0; c < w; c++)
+            if (grey[r * sh / h * sw + c * sw / w] < 128)
+                rows[r * x + c / 8] |= 0x80 >> (c % 8);
+    BOOL ok = SEND(0x1D, 0x76, 0x30, 0x00, x, x >> 8, h, h >> 8) && send_bytes(rows, (size_t) x * h);
+    free(rows);
+    return ok;
+}
+
+/* The image file as 8-bit grey, printed as a w x h raster; false when it won't load. */
+static BOOL picture(const wchar16 *file, int w, int h)
+{
+    char *path = utf8(file);
+    int sw, sh, channels;
+    unsigned char *grey = stbi_load(path, &sw, &sh, &channels, 1);
+    free(path);
+    if (!grey)
+        return 0;
+    BOOL ok = raster(grey, sw, sh, w, h);
+    stbi_image_free(grey);
+    return ok;
 }
 
 static void close_port(int kind)
@@ -190,3 +248,31 @@ BOOL POS_KickOutDrawer(int nID, int nOnTimes, int nOffTimes) { return SEND(0x1B,
 BOOL POS_CutPaper(int nMode) { return SEND(0x1D, 0x56, nMode); }
 BOOL POS_FeedAndCut(int nDistance) { return SEND(0x1D, 0x56, 0x42, nDistance); }
 BOOL POS_Beep(int nBeepCount, int nBeepMillis) { return SEND(0x1B, 0x42, nBeepCount, nBeepMillis / 100); }
+BOOL POS_Reset(void) { return SEND(0x1B, 0x40); }
+BOOL POS_SetMotionUnit(int nHorizontal, int nVertical) { return SEND(0x1D, 0x50, nHorizontal, nVertical); }
+BOOL POS_SetLineHeight(int nDistance) { return SEND(0x1B, 0x33, nDistance); }
+BOOL POS_SetRightSpacing(int nDistance) { return SEND(0x1B, 0x20, nDistance); }
+BOOL POS_SetAlign(int nAlign) { return SEND(0x1B, 0x61, nAlign); }
+
+/* x at 0 or more is an absolute position; HORIZONTALALIGNMENT_LEFT/CENTER/RIGHT (-1/-2/-3) align the line. */
+BOOL POS_TextOut(const wchar16 *pszString, int x, int nWidthScale, int nHeightScale, int nFontType, int nFontStyle)
+{
+    return (x >= 0 ? SEND(0x1B, 0x24, x, x >> 8) : SEND(0x1B, 0x61, -1 - x))
+        && text(pszString, nWidthScale, nHeightScale, nFontType, nFontStyle);
+}
+
+BOOL POS_SetBarcode(const wchar16 *pszBarcodeContent, int nBarcodeUnitWidth, int nBarcodeHeight, int nHriFontType,
+                    int nHriFontPosition, int nBarcodeType)
+{
+    return barcode(pszBarcodeContent, nBarcodeUnitWidth, nBarcodeHeight, nHriFontType, nHriFontPosition, nBarcodeType);
+}
+
+BOOL POS_SetQRCode(const wchar16 *pszContent, int nQRCodeUnitWidth, int nVersion, int nEcLevel)
+{
+    return qr(pszContent, nQRCodeUnitWidth, nVersion, nEcLevel);
+}
+
+BOOL POS_PrintPicture(const wchar16 *FileName, int dwWidth, int dwHeight)
+{
+    return picture(FileName, dwWidth, dwHeight);
+}
