@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+using static PrinterLibs.PrinterLibs;
+
+// The stub keeps its ports between calls, so no two tests may run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrinterLibs.Tests
+{
+    public class PrinterLibsTests
+    {
+        // Opens TCP to a printer listening on 127.0.0.1, runs print, closes, and returns in hex what arrived.
+        private static string Printed(Action<Socket> print)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Assert.True(Port_OpenTcp("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port));
+            using var printer = listener.AcceptSocket();
+            listener.Stop();
+            print(printer);
+            Port_CloseTcp();
+            Assert.False(POS_FeedLine());
+            var bytes = new MemoryStream();
+            new NetworkStream(printer).CopyTo(bytes);
+            return Convert.ToHexString(bytes.ToArray());
+        }
+
+        private static string Picture()
+        {
+            // 3 x 2 grey: black, white, black / white, black, white.
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, [.. Encoding.ASCII.GetBytes("P5 3 2 255\n"), 0, 255, 0, 255, 0, 255]);
+            return file;
+        }
+
+        [Fact]
+        public void PortsOpenSendChooseAndClose()
+        {
+            var files = Enumerable.Range(0, 4).Select(_ => Path.GetTempFileName()).ToArray();
+            int[] kinds = { KCPORTYPE_COM, KCPORTYPE_USB, KCPORTYPE_LPT, KCPORTYPE_PRN };
+            Assert.True(Port_OpenCom(files[0], 9600, 0) && Port_OpenUsb(files[1]) && Port_OpenLpt(files[2]) && Port_OpenPrn(files[3]));
+            Assert.True(POS_FeedNLine(3));
+            for (int i = 0; i < 3; i++)
+            {
+                Port_SetPort(kinds[i]);
+                Assert.True(POS_FeedNLine(i));
+            }
+            Port_CloseCom();
+            Port_CloseUsb();
+            Port_CloseLpt();
+            Port_ClosePrn();
+            for (int i = 0; i < 4; i++)
+            {
+                Port_SetPort(kinds[i]);
+                Assert.False(POS_FeedLine());
+                Assert.Equal([0x1B, 0x64, (byte)i], File.ReadAllBytes(files[i]));
+                File.Delete(files[i]);
+            }
+            Assert.False(Port_OpenTcp("127.0.0.1", 1));
+        }
+
+        [Fact]
+        public void EnumListsTheDevicesOfEachKind()
+        {
+            var kinds = new (Action<char[], int, int[], int[]> enumerate, string pattern)[]
+            {
+                (Port_EnumCom, "^/dev/tty(S|USB|ACM)"), (Port_EnumLpt, "^/dev/lp"),
+                (Port_EnumUSB, "^/dev/usb/lp"), (Port_EnumPrn, "^/dev/(usb/)?lp"),
+            };
+            foreach (var (enumerate, pattern) in kinds)
+            {
+                char[] buffer = new char[4096], small = new char[4096];
+                int[] needed = { 0 }, returned = { 0 };
+                enumerate(buffer, 8192, needed, returned);
+                var names = new string(buffer, 0, needed[0] / 2).Split('\0')[..^2];
+                Assert.Equal(names.Length, returned[0]);
+                Assert.All(names, name => Assert.True(File.Exists(name) && Regex.IsMatch(name, pattern)));
+
+                int size = needed[0];
+                enumerate(small, size - 1, needed, returned);
+                Assert.Equal((size, 0), (needed[0], returned[0]));
+                Assert.Equal(new char[4096], small);
+            }
+        }
+
+        [Fact]
+        public void FeedAndCut() => Assert.Equal("0A1B64021B4A1E1D56011D564228", Printed(_ => Assert.All(new[]
+        {
+            POS_FeedLine(), POS_FeedNLine(2), POS_FeedNDot(30), POS_CutPaper(1), POS_FeedAndCut(40),
+        }, Assert.True)));
+
+        [Fact]
+        public void SelfTestDrawerAndBeep() => Assert.Equal("1D2841020000021B700019FA1B420302", Printed(_ => Assert.All(new[]
+        {
+            POS_SelfTest(), POS_KickOutDrawer(0, 25, 250), POS_Beep(3, 200),
+        }, Assert.True)));
+
+        [Fact]
+        public void TextAfterTheLineSettings() => Assert.Equal(
+            "1B401B61021B331E1B20021D50B45A" + "1B242C011B21081B4D001D2112546F74616C" + "1B61011B21001B4D011D2100436166C3A9",
+            Printed(_ => Assert.All(new[]
+            {
+                POS_Reset(), POS_SetAlign(2), POS_SetLineHeight(30), POS_SetRightSpacing(2), POS_SetMotionUnit(180, 90),
+                POS_TextOut("Total", 300, 1, 2, 0, 0x08), POS_TextOut("Café", HORIZONTALALIGNMENT_CENTER, 0, 0, 1, 0),
+            }, Assert.True)));
+
+        [Fact]
+        public void Barcode() => Assert.Equal("1D77021D683C1D66001D48021D6B49053132333435",
+            Printed(_ => Assert.True(POS_SetBarcode("12345", 2, 60, 0, 2, BARCODE_TYPE_CODE128))));
+
+        [Fact]
+        public void QRCode() => Assert.Equal("1B5A00010402006869", Printed(_ => Assert.True(POS_SetQRCode("hi", 4, 0, 1))));
+
+        [Fact]
+        public void PictureIsScaledIntoARaster()
+        {
+            string file = Picture();
+            Assert.Equal("1D76300002000400E380E3801C001C00", Printed(_ =>
+            {
+                Assert.True(POS_PrintPicture(file, 9, 4));
+                Assert.False(POS_PrintPicture(file + ".missing", 9, 4));
+            }));
+            File.Delete(file);
+        }
+    }
+}
