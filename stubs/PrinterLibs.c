@@ -4,6 +4,7 @@
 #include <glob.h>
 #include <iconv.h>
 #include <netdb.h>
+#include <poll.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -120,6 +121,18 @@ static BOOL raster(const unsigned char *grey, int sw, int sh, int w, int h)
     return ok;
 }
 
+/* Reads an n-byte reply from the current port, waiting about a second for it. */
+static BOOL reply(unsigned char *buf, size_t n)
+{
+    struct pollfd port = { current_handle(), POLLIN, 0 };
+    for (ssize_t got; n > 0; buf += got, n -= got)
+        if (poll(&port, 1, 1000) <= 0 || (got = read(port.fd, buf, n)) <= 0)
+            return 0;
+    return 1;
+}
+
+static BOOL at(int x, int y) { return SEND(0x1B, 0x24, x, x >> 8, 0x1D, 0x24, y, y >> 8); }
+
 BOOL Port_OpenCom(const wchar16 *name, int baudrate, int parity)
 {
     int fd = open_path(name);
@@ -217,4 +230,53 @@ BOOL POS_PrintPicture(const wchar16 *file, int w, int h)
     BOOL ok = grey && raster(grey, sw, sh, w, h);
     stbi_image_free(grey);
     return ok;
+}
+
+BOOL POS_Query(unsigned char *status) { return SEND(0x1D, 0x72, 0x01) && reply(status, 1); }
+BOOL POS_RTQuery(unsigned char *status) { return SEND(0x10, 0x04, 0x01) && reply(status, 1); }
+
+/* True only when the printer answers 37 22 d1 d2 d3 d4 00, d being i % 10000 as four ASCII digits. */
+BOOL POS_TicketSucceed(int i)
+{
+    char d[6];
+    unsigned char got[7];
+    snprintf(d, sizeof d, "%04d", i % 10000);
+    const unsigned char want[7] = { 0x37, 0x22, d[0], d[1], d[2], d[3], 0x00 };
+    return SEND(0x1D, 0x28, 0x48, 0x06, 0x00, 0x30, 0x30, d[0], d[1], d[2], d[3]) && reply(got, 7) && !memcmp(got, want, 7);
+}
+
+BOOL PAGE_PageEnter(void) { return SEND(0x1B, 0x4C); }
+BOOL PAGE_PagePrint(void) { return SEND(0x1B, 0x0C); }
+BOOL PAGE_PageExit(void) { return SEND(0x1B, 0x53); }
+
+BOOL PAGE_SetPrintArea(int left, int top, int right, int bottom, int direction)
+{
+    int w = right - left, h = bottom - top;
+    return SEND(0x1B, 0x57, left, left >> 8, top, top >> 8, w, w >> 8, h, h >> 8, 0x1B, 0x54, direction);
+}
+
+BOOL PAGE_DrawString(const wchar16 *s, int x, int y, int w, int h, int font, int style)
+{
+    return at(x, y) && text(s, w, h, font, style);
+}
+
+BOOL PAGE_DrawRect(int x, int y, int w, int h, int color)
+{
+    unsigned char grey = color ? 0 : 255;
+    return at(x, y) && raster(&grey, 1, 1, w, h);
+}
+
+BOOL PAGE_DrawBarcode(const wchar16 *s, int x, int y, int unit, int height, int hriFont, int hriPos, int type)
+{
+    return at(x, y) && POS_SetBarcode(s, unit, height, hriFont, hriPos, type);
+}
+
+BOOL PAGE_DrawQRCode(const wchar16 *s, int x, int y, int unit, int version, int ec)
+{
+    return at(x, y) && POS_SetQRCode(s, unit, version, ec);
+}
+
+BOOL PAGE_DrawBitmap(const wchar16 *file, int x, int y, int w, int h)
+{
+    return at(x, y) && POS_PrintPicture(file, w, h);
 }

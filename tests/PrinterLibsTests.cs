@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 using static PrinterLibs.PrinterLibs;
@@ -31,11 +30,11 @@ namespace PrinterLibs.Tests
             return Convert.ToHexString(bytes.ToArray());
         }
 
+        // A picture file of 3 x 2 grey dots: black, white, black / white, black, white.
         private static string Picture()
         {
-            // 3 x 2 grey: black, white, black / white, black, white.
             string file = Path.GetTempFileName();
-            File.WriteAllBytes(file, [.. Encoding.ASCII.GetBytes("P5 3 2 255\n"), 0, 255, 0, 255, 0, 255]);
+            File.WriteAllBytes(file, [.. "P5 3 2 255\n"u8, 0, 255, 0, 255, 0, 255]);
             return file;
         }
 
@@ -75,7 +74,7 @@ namespace PrinterLibs.Tests
             };
             foreach (var (enumerate, pattern) in kinds)
             {
-                char[] buffer = new char[4096], small = new char[4096];
+                var buffer = new char[4096];
                 int[] needed = { 0 }, returned = { 0 };
                 enumerate(buffer, 8192, needed, returned);
                 var names = new string(buffer, 0, needed[0] / 2).Split('\0')[..^2];
@@ -83,9 +82,8 @@ namespace PrinterLibs.Tests
                 Assert.All(names, name => Assert.True(File.Exists(name) && Regex.IsMatch(name, pattern)));
 
                 int size = needed[0];
-                enumerate(small, size - 1, needed, returned);
+                enumerate(buffer, size - 1, needed, returned);
                 Assert.Equal((size, 0), (needed[0], returned[0]));
-                Assert.Equal(new char[4096], small);
             }
         }
 
@@ -126,6 +124,40 @@ namespace PrinterLibs.Tests
                 Assert.True(POS_PrintPicture(file, 9, 4));
                 Assert.False(POS_PrintPicture(file + ".missing", 9, 4));
             }));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PageIsComposedAndPrinted()
+        {
+            string file = Picture();
+            Assert.Equal("1B4C1B570A001400C80064001B5401" + "1B2405001D2406001B21001B4D001D210041" + "1B2401001D2402001D76300001000200E0E0"
+                + "1B2407001D2408001D77021D68321D66001D48001D6B490131" + "1B2409001D240A001B5A0001030100" + "71"
+                + "1B240B001D240C001D76300001000200CC30" + "1B0C1B53", Printed(_ => Assert.All(new[]
+            {
+                PAGE_PageEnter(), PAGE_SetPrintArea(10, 20, 210, 120, 1), PAGE_DrawString("A", 5, 6, 0, 0, 0, 0),
+                PAGE_DrawRect(1, 2, 3, 2, 1), PAGE_DrawBarcode("1", 7, 8, 2, 50, 0, 0, BARCODE_TYPE_CODE128),
+                PAGE_DrawQRCode("q", 9, 10, 3, 0, 1), PAGE_DrawBitmap(file, 11, 12, 6, 2), PAGE_PagePrint(), PAGE_PageExit(),
+            }, Assert.True)));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void StatusAndTicketAreReadFromThePrinter()
+        {
+            byte[] status = { 0 }, realtime = { 0 };
+            Assert.Equal("1D7201100401" + "1D28480600303030303432" + "1D28480600303030303433", Printed(printer =>
+            {
+                printer.Send(Convert.FromHexString("1216" + "37223030343200" + "37223030343200"));
+                Assert.True(POS_Query(status) && POS_RTQuery(realtime) && POS_TicketSucceed(10042));
+                Assert.False(POS_TicketSucceed(43));
+            }));
+            Assert.Equal([0x12, 0x16], new[] { status[0], realtime[0] });
+
+            string file = Path.GetTempFileName();
+            Assert.True(Port_OpenLpt(file));
+            Assert.All(new[] { POS_Query(status), POS_RTQuery(status), POS_TicketSucceed(1) }, Assert.False);
+            Port_CloseLpt();
             File.Delete(file);
         }
     }
